@@ -1,0 +1,9 @@
+using System;
+using System.Xml.Serialization;
+namespace Intel.SmartPinLib.ProfileManager {
+    [Serializable]
+    public enum ApplicationItemType : int {
+        Application = 0,
+        CustomFileSet = 1,
+    }
+}
