@@ -2356,7 +2356,7 @@ namespace Intel.SmartPinLib.ProfileManager
     ///   This method returns the all pinned lba ranges.
     /// </summary>
     /// <returns>returns a collection of lba ranges.</returns>
-    private static Collection<READYDRIVE_LBA_RANGE> GetAllPinnedLBAs()
+    internal static Collection<READYDRIVE_LBA_RANGE> GetAllPinnedLBAs()
     {
       // Call QueryPinned to get list of LBA ranges and their status
       int returnVal = 1;
