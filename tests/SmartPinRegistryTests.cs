@@ -48,9 +48,11 @@ namespace Intel.SmartPinLib.Tests {
             Assert.True(SmartPinRegistry.IncrementCount("TestCount", 2));
             Assert.True(SmartPinRegistry.IncrementCount("TestCount", 3));
 
-            using (RegistryKey rk = SmartPinRegistry.GetSmartPinDriverKey(false)) {
+            using (RegistryKey rk = SmartPinRegistry.GetSmartPinDriverKey()) {
                 Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, rk.GetValue("TestData"));
                 Assert.Equal(5, rk.GetValue("TestCount"));
+                rk.DeleteValue("TestData");
+                rk.DeleteValue("TestCount");
             }
         }
 
