@@ -68,6 +68,7 @@ class Program {
 
     static void PrintPinState(string path) {
         FileData data = SmartPinClass.GetFileData(path);
+        DefragUtils.SafeCloseHandle(ref data.hVolume);
         uint pinned = 0, cached = 0, stopped = 0, osPinned = 0;
         new SmartPinClass().GetFileStats(ref data, ref pinned, ref cached, ref stopped, ref osPinned);
         Console.WriteLine("{0}: pinned {1}, {2} of {3} sectors", path, SmartPinClass.IsFilePinned(path), pinned, data.nTotalLBA);

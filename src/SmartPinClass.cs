@@ -48,6 +48,7 @@ namespace Intel.SmartPinLib {
                 if (!succeeded) {
                     Trace.WriteLine("Failed to retrieve value from registry");
                 }
+                rk?.Close();
                 // Example: 1024 reported gives 1024 * 1024 * 1024 = 1073741824 bytes.
                 return ulCacheSize * 1024 * 1024;
             } else {
@@ -130,8 +131,8 @@ namespace Intel.SmartPinLib {
                 error = fileOp(currFile, ref lbadata, ref uiUnpinned, bFlag);
 
             } catch (Exception ex) {
-                // Failures are logged and swallowed; error keeps its last value, which is 0 if the
-                // op never ran.
+                // The op did not finish, so the Windows error of the step that failed is returned.
+                error = NativeMethods.GetLastError();
                 Trace.WriteLine("DoFileCacheOperation: " + ex.ToString());
             }
             finally {
@@ -216,8 +217,9 @@ namespace Intel.SmartPinLib {
                 }
 
                 currFile.hVolume = hVolume;
-                DefragUtils.GetFileStats(ref currFile, ref uiTotalPinned, ref uiTotalCached, ref uiEvictionsStopped, ref uiOsPinned);
+                error = DefragUtils.GetFileStats(ref currFile, ref uiTotalPinned, ref uiTotalCached, ref uiEvictionsStopped, ref uiOsPinned);
             } catch (Exception ex) {
+                error = NativeMethods.GetLastError();
                 Debug.WriteLine("GetFileStats: " + ex.ToString());
             }
             finally {
@@ -240,9 +242,9 @@ namespace Intel.SmartPinLib {
             // Only files on the boot drive are checked; any other drive reports not pinned. The
             // comparison is lower-case on both sides.
             if (Filename.ToLower().StartsWith(GetBootDrive())) {
-                // The volume handle opened by GetFileData is never closed here.
                 FileData currFile = GetFileData(Filename);
                 DefragUtils.GetFileStats(ref currFile, ref uiTotalPinned, ref uiTotalCached, ref uiEvictionsStopped, ref uiOsPinned);
+                DefragUtils.SafeCloseHandle(ref currFile.hVolume);
 
                 // Counts as pinned only when every LBA is pinned; a partly pinned file returns
                 // false.

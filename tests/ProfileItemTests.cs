@@ -48,6 +48,8 @@ namespace Intel.SmartPinLib.Tests {
             Assert.NotSame(template, one);
             Assert.Same(one, profile.AddApplication(App("ONE")));
             Assert.Equal(9000UL, profile.ProfileInfo.ActualSize);
+            one.Files.RemoveAt(1);
+            Assert.Equal(6000UL, profile.ProfileInfo.ActualSize);
             profile.RemoveApplication(one);
             Assert.Equal(6000UL, profile.ProfileInfo.ActualSize);
             profile.RemoveApplication(two);
@@ -104,7 +106,7 @@ namespace Intel.SmartPinLib.Tests {
             string second = TestMachine.MakeFile(150000);
             ProfileItem profile = new ProfileItem("Work");
             profile.Enable();
-            ManualResetEvent pinned = new ManualResetEvent(false);
+            AutoResetEvent pinned = new AutoResetEvent(false);
             ManualResetEvent unpinned = new ManualResetEvent(false);
             profile.OnPinAppEvent += delegate { pinned.Set(); };
             profile.OnUnpinAppEvent += delegate { unpinned.Set(); };
@@ -119,12 +121,16 @@ namespace Intel.SmartPinLib.Tests {
                 Assert.Equal("23", rk.GetValue(SmartPinRegistry.SMARTPIN_PERCENTFULL_KEY));
             }
 
+            string third = TestMachine.MakeFile(50000);
+            profile.AddApplication(App("Two", third));
+            TestMachine.Wait(pinned);
             profile.RemoveApplication(app);
             TestMachine.Wait(unpinned);
 
             Assert.False(SmartPinClass.IsFilePinned(first));
             Assert.False(SmartPinClass.IsFilePinned(second));
-            Assert.Equal(0UL, profile.ProfileInfo.PinnedSize);
+            Assert.True(SmartPinClass.IsFilePinned(third));
+            Assert.Equal(50000UL, profile.ProfileInfo.PinnedSize);
             Assert.Null(app.Files[0].LBAData);
         }
 

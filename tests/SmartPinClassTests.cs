@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.IO;
+using System.Reflection;
 using Intel.SmartPin;
 using Xunit;
 
@@ -26,6 +28,11 @@ namespace Intel.SmartPinLib.Tests {
             return pinned;
         }
 
+        static int OpenHandles() {
+            FieldInfo handles = typeof(NativeMethods).GetField("_handles", BindingFlags.NonPublic | BindingFlags.Static);
+            return ((IDictionary)handles.GetValue(null)).Count;
+        }
+
         [Fact]
         public void GetCacheSize_ScalesTheDriversMegabytesToBytes() {
             Assert.Equal(16UL * 1024 * 1024, SmartPinClass.GetCacheSize());
@@ -50,6 +57,7 @@ namespace Intel.SmartPinLib.Tests {
             byte[] lbadata = null;
             uint unpinned = 0;
             Assert.Equal(2, Pin(TestMachine.MissingFile(), ref lbadata, ref unpinned));
+            Assert.NotEqual(0, Pin("relative.bin", ref lbadata, ref unpinned));
 
             string path = TestMachine.MakeFile(10000);
             Assert.Equal(0, SmartPinClass.PinFileToCache(path, ref lbadata, ref unpinned, false));
@@ -107,7 +115,15 @@ namespace Intel.SmartPinLib.Tests {
             Assert.NotEqual(IntPtr.Zero, data.hVolume);
             Assert.Equal(24u, PinnedSectors(ref data));
             Assert.Equal(24u, data.nTotalLBA);
+            int open = OpenHandles();
             Assert.True(SmartPinClass.IsFilePinned(path));
+            Assert.Equal(open, OpenHandles());
+
+            uint none = 0;
+            FileData missing = SmartPinClass.GetFileData(TestMachine.MissingFile());
+            Assert.Equal(2, new SmartPinClass().GetFileStats(ref missing, ref none, ref none, ref none, ref none));
+            FileData relative = SmartPinClass.GetFileData("relative.bin");
+            Assert.NotEqual(0, new SmartPinClass().GetFileStats(ref relative, ref none, ref none, ref none, ref none));
         }
 
         [Fact]

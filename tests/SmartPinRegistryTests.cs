@@ -34,6 +34,10 @@ namespace Intel.SmartPinLib.Tests {
             Assert.Equal(2, DashboardValue(SmartPinRegistry.SMARTPIN_ACTIVESTATE_KEY));
             Assert.Equal("Games", DashboardValue(SmartPinRegistry.SMARTPIN_CURRENTPROFILE_KEY));
             Assert.Equal("/opt/SmartPin", DashboardValue(SmartPinRegistry.SMARTPIN_APPLICATIONPATH_KEY));
+
+            // A key that could not be opened is skipped.
+            RegistryKey none = null;
+            SmartPinRegistry.SetStringValue(ref none, SmartPinRegistry.SMARTPIN_CURRENTPROFILE_KEY, "Work");
         }
 
         [Fact]
@@ -81,6 +85,7 @@ namespace Intel.SmartPinLib.Tests {
         [InlineData(51200UL, "50", "KB")]
         [InlineData(768000UL, "0.7", "MB")]
         [InlineData(5242880UL, "5", "MB")]
+        [InlineData(157286400UL, "0.15", "GB")]
         [InlineData(2147483648UL, "2", "GB")]
         public void ConvertProfileSizeToStr_PicksTheUnitsBySize(ulong size, string text, string units) {
             string actualUnits;

@@ -47,13 +47,13 @@ namespace Intel.SmartPinLib.ProfileManager
         // Constructor
         public ProfileInfoItem(ProfileInfoItem profileInfoItem) : base()
         {
-            // PinnedSize is not copied and stays 0. Both percentages come from the source's stored
-            // values, and setting VisualizerPercentFull writes the registry keys with this copy's
-            // sizes.
+            // The pinned size and both percentages come from the source's stored values, and
+            // setting VisualizerPercentFull writes the registry keys with this copy's sizes.
             _cacheSize = SmartPinClass.GetCacheSize();
             Name = profileInfoItem.Name;
             ActualSize = profileInfoItem.ActualSize;
             Enabled = profileInfoItem.Enabled;
+            _pinnedSize = profileInfoItem._pinnedSize;
             PercentFull = profileInfoItem._percentFull;
             VisualizerPercentFull = profileInfoItem._visualizerPercentFull;
         }
@@ -299,7 +299,7 @@ namespace Intel.SmartPinLib.ProfileManager
 
         public override int GetHashCode()
         {
-            return this._name.GetHashCode();
+            return this._name.ToUpper().GetHashCode();
         }
 
         public static bool operator ==(ProfileInfoItem item1, ProfileInfoItem item2)

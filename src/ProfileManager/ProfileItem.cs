@@ -785,10 +785,10 @@ namespace Intel.SmartPinLib.ProfileManager
       Debug.Assert(e != null);
 
       // Reset the profile sizes if there's only 1 item remaining
-      if (Applications.Count == 1)
+      if (Applications.Count == 1 && e.Action == NotifyCollectionChangedAction.Add)
       {
-        // Count is read after the change, so this runs both when the first app is added and when
-        // the list drops from two apps to one.
+        // Count is read after the change, so this runs when the first app is added. An app left
+        // by a removal keeps its pinned size.
         ProfileInfo.PinnedSize = 0;
       }
 
@@ -1067,7 +1067,7 @@ namespace Intel.SmartPinLib.ProfileManager
       }
 
       // The size step reads the count as it stands before the decrement.
-      UpdateProfileSize(e.AppFile);
+      UpdateProfileSize(e.AppFile, true /*file removed*/);
       DecrFileRefCount(e.AppFile);
 
       // Make sure we have registered external event handlers
@@ -1490,9 +1490,10 @@ namespace Intel.SmartPinLib.ProfileManager
     /// <summary>
     /// Called from file events before the matching increment or decrement, because both branches
     /// read the count as it stood before the change. An enabled file not yet counted adds its
-    /// ActualSize. A disabled file whose count is 0 triggers a recount.
+    /// ActualSize, and an enabled file removed with a count of 0 takes it out. A disabled file whose
+    /// count is 0 triggers a recount.
     /// </summary>
-    private void UpdateProfileSize(ApplicationFileItem appFile)
+    private void UpdateProfileSize(ApplicationFileItem appFile, bool isRemoved = false)
     {
       string appFilePath = appFile.Path.ToUpper();
 
@@ -1503,6 +1504,19 @@ namespace Intel.SmartPinLib.ProfileManager
         Debug.Print("ProfileItem.UpdateProfileSize] ActualSize = {0}, PercentFull = {1}",
           ProfileInfo.ActualSize,
           ProfileInfo.PercentFull);
+      }
+      else if (isRemoved && appFile.Enabled && _filesRefCounts.Contains(appFilePath) &&
+        ((uint)_filesRefCounts[appFilePath] == 0))
+      {
+        // Subtract app file
+        if (ProfileInfo.ActualSize >= appFile.ActualSize)
+        {
+          ProfileInfo.ActualSize -= appFile.ActualSize;
+        }
+        else
+        {
+          ProfileInfo.ActualSize = 0;
+        }
       }
       else if (!appFile.Enabled && _filesRefCounts.Contains(appFilePath) &&
         ((uint)_filesRefCounts[appFilePath] == 0))
@@ -2447,11 +2461,13 @@ namespace Intel.SmartPinLib.ProfileManager
       // An update is in progress, send the custom command to the service.
       try
       {
-        ServiceController service = new ServiceController("ITMService");
-        // A pass is running: the custom command 130 is sent to the ITMService service, and the
-        // wait below has no timeout. A failure to reach the service is only logged, and the wait
-        // still happens.
-        service.ExecuteCommand(130);
+        using (ServiceController service = new ServiceController("ITMService"))
+        {
+          // A pass is running: the custom command 130 is sent to the ITMService service, and the
+          // wait below has no timeout. A failure to reach the service is only logged, and the wait
+          // still happens.
+          service.ExecuteCommand(130);
+        }
       }
       catch (Exception e)
       {

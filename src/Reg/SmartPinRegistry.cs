@@ -5,8 +5,8 @@ using Intel.SmartPinLib;
 namespace Intel.SmartPinLib.Reg {
 
     /// <summary>
-    /// Reads and writes dashboard values under HKLM; all keys opened here are left for the
-    /// finalizer to close.
+    /// Reads and writes dashboard values under HKLM; a key handed out by GetSmartPinKey or
+    /// GetSmartPinDriverKey is the caller's to close.
     /// </summary>
     public class SmartPinRegistry {
 
@@ -151,11 +151,10 @@ namespace Intel.SmartPinLib.Reg {
         }
 
         /// <summary>
-        /// A null value is skipped. A null key throws here, since no exception handler surrounds
-        /// the call.
+        /// A null value or a null key is skipped.
         /// </summary>
         static public void SetStringValue(ref RegistryKey rk, string strValueName, string strValue) {
-            if (strValue != null) {
+            if (rk != null && strValue != null) {
                 rk.SetValue(strValueName, strValue);
             }
         }
@@ -198,6 +197,7 @@ namespace Intel.SmartPinLib.Reg {
                     }
                     rk.SetValue(keyname, narray);
                 }
+                rk.Close();
             }
             catch (Exception e) {
                 System.Diagnostics.Trace.WriteLine(e.Message);
@@ -216,6 +216,7 @@ namespace Intel.SmartPinLib.Reg {
                 int count = (int)rk.GetValue(keyname, 0);
                 count += nCount;
                 rk.SetValue(keyname, count);
+                rk.Close();
             }
             catch (Exception e) {
                 System.Diagnostics.Trace.WriteLine(e.Message);
@@ -248,18 +249,22 @@ namespace Intel.SmartPinLib.Reg {
             SetStringValue(ref rk, SMARTPIN_SPACEFREE_KEY, spaceFree);
             SetStringValue(ref rk, SMARTPIN_SPACEFREEUNITS_KEY, free_units);
             SetStringValue(ref rk, SMARTPIN_SPACEUSEDUNITS_KEY, used_units);
+            rk?.Close();
         }
         static public void SetVisualizerStateKey(int state) {
             RegistryKey rk = SmartPinRegistry.GetSmartPinKey();
             SetIntValue(rk, SMARTPIN_ACTIVESTATE_KEY, state);
+            rk?.Close();
         }
         static public void SetCurrentProfile(string ProfileName) {
             RegistryKey rk = SmartPinRegistry.GetSmartPinKey();
             SetStringValue(ref rk, SMARTPIN_CURRENTPROFILE_KEY, ProfileName);
+            rk?.Close();
         }
         static public void SetApplicationPath(string AppPath) {
             RegistryKey rk = SmartPinRegistry.GetSmartPinKey();
             SetStringValue(ref rk, SMARTPIN_APPLICATIONPATH_KEY, AppPath);
+            rk?.Close();
         }
         /// <summary>
         /// Properly formats and converts the supplied size and units
@@ -293,7 +298,7 @@ namespace Intel.SmartPinLib.Reg {
                 size = Math.Round((profileSize / 1048576.0), 0);
                 units = "MB";
             }
-            else if (profileSize < 104857600) {
+            else if (profileSize < 1073741824) {
                 size = Math.Round((profileSize / 1073741824.0), 2);
                 units = "GB";
             }
