@@ -8,6 +8,6 @@ namespace Intel.SmartPinLib.ProfileManager {
     public delegate void ProfileItem_OnPinEventDelegate(object sender, ProfileItemEventArgs e);
     public delegate void ProfileItem_OnUnpinEventDelegate(object sender, ProfileItemEventArgs e);
     public delegate void ProfileItem_OnAddAppItemEventDelegate(object sender, ProfileItemEventArgs e);
-    public delegate void ProfileItem_OnRemoveAppItemEventDelegate(object sener, ProfileItemEventArgs e);
+    public delegate void ProfileItem_OnRemoveAppItemEventDelegate(object sender, ProfileItemEventArgs e);
     public delegate void ProfileItem_OnUpdateCompleteEventDelegate(object sender, ProfileItemEventArgs e);
 }
