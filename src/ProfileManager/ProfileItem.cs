@@ -690,8 +690,6 @@ namespace Intel.SmartPinLib.ProfileManager
 
       foreach (ApplicationItem appItem in Applications)
       {
-        tempInvalidFiles = new ApplicationFileItemList();
-
         // Validate the app files
         if (!appItem.Validate(out tempInvalidFiles))
         {
@@ -700,11 +698,9 @@ namespace Intel.SmartPinLib.ProfileManager
         }
 
         // Add all the invalid app files to our invalid apps list
+        foreach (ApplicationFileItem appFile in tempInvalidFiles)
         {
-          foreach (ApplicationFileItem appFile in tempInvalidFiles)
-          {
-            invalidAppFiles.Add(appFile);
-          }
+          invalidAppFiles.Add(appFile);
         }
       }
 
@@ -1244,19 +1240,15 @@ namespace Intel.SmartPinLib.ProfileManager
         }
       }
 
+      // Make sure we have registered external event handlers
+      // before firing it off.
+      if (_appPinFailureEventHandlers != null)
       {
+        // Fwd the event onto whoever was registered
+        Delegate[] eventTargets = _appPinFailureEventHandlers.GetInvocationList();
+        foreach (ApplicationItem_OnPinFailureEventDelegate target in eventTargets)
         {
-          // Make sure we have registered external event handlers
-          // before firing it off.
-          if (_appPinFailureEventHandlers != null)
-          {
-            // Fwd the event onto whoever was registered
-            Delegate[] eventTargets = _appPinFailureEventHandlers.GetInvocationList();
-            foreach (ApplicationItem_OnPinFailureEventDelegate target in eventTargets)
-            {
-              target(sender, e);
-            }
-          }
+          target(sender, e);
         }
       }
     }
@@ -1583,32 +1575,30 @@ namespace Intel.SmartPinLib.ProfileManager
       }
 
       // should be thread safe
+      // Scope of the lock is using a try/finally block so the lock always 
+      // gets released.
+      lock (_thisLock)
       {
-        // Scope of the lock is using a try/finally block so the lock always 
-        // gets released.
-        lock (_thisLock)
+        string appFilePath = appFile.Path.ToUpper();
+        uint refCount = 0;
+
+        // Make sure the file is not already in the ProfileItem list.
+        // We need this because we can have same files across different
+        // apps and we don't know the order we may have to remove them.
+
+        // Add the file ref
+        if (!_filesRefCounts.Contains(appFilePath))
         {
-          string appFilePath = appFile.Path.ToUpper();
-          uint refCount = 0;
-
-          // Make sure the file is not already in the ProfileItem list.
-          // We need this because we can have same files across different
-          // apps and we don't know the order we may have to remove them.
-
-          // Add the file ref
-          if (!_filesRefCounts.Contains(appFilePath))
-          {
-            // The first reference is stored as 0, not 1, so the value is always one less than the
-            // number of references. Example: a file shared by two apps goes from absent to 0 to 1
-            // as both are added, then to 0 and then out of the table as both are dropped.
-            _filesRefCounts.Add(appFilePath, refCount);
-          }
-          else
-          {
-            refCount = (uint)_filesRefCounts[appFilePath];
-            refCount++;
-            _filesRefCounts[appFilePath] = refCount;
-          }
+          // The first reference is stored as 0, not 1, so the value is always one less than the
+          // number of references. Example: a file shared by two apps goes from absent to 0 to 1
+          // as both are added, then to 0 and then out of the table as both are dropped.
+          _filesRefCounts.Add(appFilePath, refCount);
+        }
+        else
+        {
+          refCount = (uint)_filesRefCounts[appFilePath];
+          refCount++;
+          _filesRefCounts[appFilePath] = refCount;
         }
       }
     }
@@ -1623,30 +1613,28 @@ namespace Intel.SmartPinLib.ProfileManager
       }
 
       // should be thread safe
+      lock (_thisLock)
       {
-        lock (_thisLock)
+        string appFilePath = appFile.Path.ToUpper();
+        uint refCount = 0;
+
+        // Decr the file ref
+        if (_filesRefCounts.Contains(appFilePath))
         {
-          string appFilePath = appFile.Path.ToUpper();
-          uint refCount = 0;
+          refCount = (uint)_filesRefCounts[appFilePath];
 
-          // Decr the file ref
-          if (_filesRefCounts.Contains(appFilePath))
+          // A count of 0 means this was the last reference, so the entry is dropped; a later add
+          // starts again at 0.
+          if (refCount == 0)
           {
-            refCount = (uint)_filesRefCounts[appFilePath];
-
-            // A count of 0 means this was the last reference, so the entry is dropped; a later add
-            // starts again at 0.
-            if (refCount == 0)
-            {
-              // If the count is 0 remove it from the system since
-              // it's no longer used.
-              _filesRefCounts.Remove(appFilePath);
-            }
-            else
-            {
-              refCount--;
-              _filesRefCounts[appFilePath] = refCount;
-            }
+            // If the count is 0 remove it from the system since
+            // it's no longer used.
+            _filesRefCounts.Remove(appFilePath);
+          }
+          else
+          {
+            refCount--;
+            _filesRefCounts[appFilePath] = refCount;
           }
         }
       }
@@ -1662,18 +1650,16 @@ namespace Intel.SmartPinLib.ProfileManager
       // should be thread safe
       foreach (ApplicationFileItem appFile in appItem.Files)
       {
+        lock (_thisLock)
         {
-          lock (_thisLock)
+          // Make sure file extension is enabled and not already added as a pinned file.
+          string appFilePath = appFile.Path.ToUpper();
+          // A path already in the table keeps its existing count, and its size is not added to
+          // PinnedSize a second time.
+          if (appFile.Enabled && (appFile.LBAData != null) && !_pinnedFileRefCounts.Contains(appFilePath))
           {
-            // Make sure file extension is enabled and not already added as a pinned file.
-            string appFilePath = appFile.Path.ToUpper();
-            // A path already in the table keeps its existing count, and its size is not added to
-            // PinnedSize a second time.
-            if (appFile.Enabled && (appFile.LBAData != null) && !_pinnedFileRefCounts.Contains(appFilePath))
-            {
-              _pinnedFileRefCounts.Add(appFilePath, appFile.RefCount);
-              ProfileInfo.PinnedSize += appFile.ActualSize;
-            }
+            _pinnedFileRefCounts.Add(appFilePath, appFile.RefCount);
+            ProfileInfo.PinnedSize += appFile.ActualSize;
           }
         }
       }
@@ -1692,53 +1678,51 @@ namespace Intel.SmartPinLib.ProfileManager
       uint returnRefCount = 0;
 
       // should be thread safe
+      // Scope of the lock is using a try/finally block so the lock always 
+      // gets released.
+      lock (_thisLock)
       {
-        // Scope of the lock is using a try/finally block so the lock always 
-        // gets released.
-        lock (_thisLock)
+        if (appFile.Enabled)
         {
-          if (appFile.Enabled)
+          // Make sure the file is not already in the ProfileItem list
+          // because we can have same files across different
+          // file sets and they may have different ref counts.
+
+          // Add the file ref's
+          if (!_pinnedFileRefCounts.Contains(appFilePath))
           {
-            // Make sure the file is not already in the ProfileItem list
-            // because we can have same files across different
-            // file sets and they may have different ref counts.
-
-            // Add the file ref's
-            if (!_pinnedFileRefCounts.Contains(appFilePath))
+            // Calc ref count for the file now since we do not know what other
+            // shortcuts also refer to this file, when unpinning files we only
+            // have access to one ApplicationFileItem to decrement, so our
+            // references will be off.
+            foreach (ApplicationItem appItem in Applications)
             {
-              // Calc ref count for the file now since we do not know what other
-              // shortcuts also refer to this file, when unpinning files we only
-              // have access to one ApplicationFileItem to decrement, so our
-              // references will be off.
-              foreach (ApplicationItem appItem in Applications)
+              // The first pin of a path records how many apps contain the file, not 1, because
+              // later unpins arrive through only one of those file items. Example: a file in
+              // three apps starts at 3, each unpin takes one off, and the unpin that finds 0
+              // removes it.
+              if (appItem.FileExists(appFile))
               {
-                // The first pin of a path records how many apps contain the file, not 1, because
-                // later unpins arrive through only one of those file items. Example: a file in
-                // three apps starts at 3, each unpin takes one off, and the unpin that finds 0
-                // removes it.
-                if (appItem.FileExists(appFile))
-                {
-                  returnRefCount++;
-                }
+                returnRefCount++;
               }
-
-              _pinnedFileRefCounts.Add(appFilePath, returnRefCount);
-              ProfileInfo.PinnedSize += appFile.ActualSize;
-              Debug.Print("ProfileItem.IncrPinnedFileRefCount] PinnedSize = {0}, VisualizerPercentFull = {1}",
-                ProfileInfo.PinnedSize,
-                ProfileInfo.VisualizerPercentFull);
-            }
-            else
-            {
-              // Update the ref count so file is back in the cache
-              returnRefCount = (uint)_pinnedFileRefCounts[appFilePath];
-              returnRefCount++;
-              _pinnedFileRefCounts[appFilePath] = returnRefCount;
             }
 
-            // Update the app file with the new ref count
-            appFile.RefCount = returnRefCount;
+            _pinnedFileRefCounts.Add(appFilePath, returnRefCount);
+            ProfileInfo.PinnedSize += appFile.ActualSize;
+            Debug.Print("ProfileItem.IncrPinnedFileRefCount] PinnedSize = {0}, VisualizerPercentFull = {1}",
+              ProfileInfo.PinnedSize,
+              ProfileInfo.VisualizerPercentFull);
           }
+          else
+          {
+            // Update the ref count so file is back in the cache
+            returnRefCount = (uint)_pinnedFileRefCounts[appFilePath];
+            returnRefCount++;
+            _pinnedFileRefCounts[appFilePath] = returnRefCount;
+          }
+
+          // Update the app file with the new ref count
+          appFile.RefCount = returnRefCount;
         }
       }
 
@@ -1764,40 +1748,38 @@ namespace Intel.SmartPinLib.ProfileManager
       uint returnRefCount = 0;
 
       // should be thread safe
+      lock (_thisLock)
       {
-        lock (_thisLock)
+        // Decr the file ref
+        if (_pinnedFileRefCounts.Contains(appFilePath))
         {
-          // Decr the file ref
-          if (_pinnedFileRefCounts.Contains(appFilePath))
+          returnRefCount = (uint)_pinnedFileRefCounts[appFilePath];
+
+          // At 0 the path leaves the table and its size leaves PinnedSize, clamped at 0.
+          // SafeToUnpinFile answers true both at 0 and once the path is gone.
+          if (returnRefCount == 0)
           {
-            returnRefCount = (uint)_pinnedFileRefCounts[appFilePath];
+            // If the count is 0 remove it from the search list.
+            _pinnedFileRefCounts.Remove(appFilePath);
 
-            // At 0 the path leaves the table and its size leaves PinnedSize, clamped at 0.
-            // SafeToUnpinFile answers true both at 0 and once the path is gone.
-            if (returnRefCount == 0)
+            // Update the profile stats
+            if (ProfileInfo.PinnedSize >= appFile.ActualSize)
             {
-              // If the count is 0 remove it from the search list.
-              _pinnedFileRefCounts.Remove(appFilePath);
-
-              // Update the profile stats
-              if (ProfileInfo.PinnedSize >= appFile.ActualSize)
-              {
-                ProfileInfo.PinnedSize -= appFile.ActualSize;
-              }
-              else
-              {
-                ProfileInfo.PinnedSize = 0;
-              }
-
-              Debug.Print("ProfileItem.DecrPinnedFileRefCount] PinnedSize = {0}, VisualizerPercentFull = {1}",
-                ProfileInfo.PinnedSize,
-                ProfileInfo.VisualizerPercentFull);
+              ProfileInfo.PinnedSize -= appFile.ActualSize;
             }
             else
             {
-              returnRefCount--;
-              _pinnedFileRefCounts[appFilePath] = returnRefCount;
+              ProfileInfo.PinnedSize = 0;
             }
+
+            Debug.Print("ProfileItem.DecrPinnedFileRefCount] PinnedSize = {0}, VisualizerPercentFull = {1}",
+              ProfileInfo.PinnedSize,
+              ProfileInfo.VisualizerPercentFull);
+          }
+          else
+          {
+            returnRefCount--;
+            _pinnedFileRefCounts[appFilePath] = returnRefCount;
           }
         }
       }
@@ -1844,18 +1826,16 @@ namespace Intel.SmartPinLib.ProfileManager
 
         Debug.Print("[ProfileItem.PinApplications] Profile \"{0}\" has been pinned.", ProfileInfo.Name);
 
+        // Fire off an event if we have any handlers registered
+        if (_pinnedEventHandlers != null)
         {
-          // Fire off an event if we have any handlers registered
-          if (_pinnedEventHandlers != null)
+          ProfileItemEventArgs newEvent = new ProfileItemEventArgs(this);
+
+          Delegate[] eventTargets = _pinnedEventHandlers.GetInvocationList();
+
+          foreach (ProfileItem_OnPinEventDelegate target in eventTargets)
           {
-            ProfileItemEventArgs newEvent = new ProfileItemEventArgs(this);
-
-            Delegate[] eventTargets = _pinnedEventHandlers.GetInvocationList();
-
-            foreach (ProfileItem_OnPinEventDelegate target in eventTargets)
-            {
-              target(this, newEvent);
-            }
+            target(this, newEvent);
           }
         }
       }
@@ -1963,20 +1943,16 @@ namespace Intel.SmartPinLib.ProfileManager
 
         Debug.Print("[ProfileItem.UnpinApplications] Profile \"{0}\" has been unpinned.", ProfileInfo.Name);
 
+        // Fire off an event if we have any handlers registered
+        if (_unpinnedEventHandlers != null)
         {
+          ProfileItemEventArgs newEvent = new ProfileItemEventArgs(this);
+
+          Delegate[] eventTargets = _unpinnedEventHandlers.GetInvocationList();
+
+          foreach (ProfileItem_OnUnpinEventDelegate target in eventTargets)
           {
-            // Fire off an event if we have any handlers registered
-            if (_unpinnedEventHandlers != null)
-            {
-              ProfileItemEventArgs newEvent = new ProfileItemEventArgs(this);
-
-              Delegate[] eventTargets = _unpinnedEventHandlers.GetInvocationList();
-
-              foreach (ProfileItem_OnUnpinEventDelegate target in eventTargets)
-              {
-                target(this, newEvent);
-              }
-            }
+            target(this, newEvent);
           }
         }
       }
@@ -2161,22 +2137,18 @@ namespace Intel.SmartPinLib.ProfileManager
         }
 
         // Notify who ever is listening that PAPC calls have completed
+        // Fire off an event if we have any handlers registered
+        if (_updateCompleteEventHandlers != null)
         {
+          // Raised after the mutex is released, so handlers that call StopServiceUpdate do not
+          // wait on this pass. Handlers run on the update thread.
+          ProfileItemEventArgs newEvent = new ProfileItemEventArgs(this);
+
+          Delegate[] eventTargets = _updateCompleteEventHandlers.GetInvocationList();
+
+          foreach (ProfileItem_OnUpdateCompleteEventDelegate target in eventTargets)
           {
-            // Fire off an event if we have any handlers registered
-            if (_updateCompleteEventHandlers != null)
-            {
-              // Raised after the mutex is released, so handlers that call StopServiceUpdate do not
-              // wait on this pass. Handlers run on the update thread.
-              ProfileItemEventArgs newEvent = new ProfileItemEventArgs(this);
-
-              Delegate[] eventTargets = _updateCompleteEventHandlers.GetInvocationList();
-
-              foreach (ProfileItem_OnUpdateCompleteEventDelegate target in eventTargets)
-              {
-                target(this, newEvent);
-              }
-            }
+            target(this, newEvent);
           }
         }
       }
@@ -2219,19 +2191,12 @@ namespace Intel.SmartPinLib.ProfileManager
       // have to unpin and pin any of these LBAs.
       Collection<READYDRIVE_LBA_RANGE> matchedLBAs = new Collection<READYDRIVE_LBA_RANGE>();
 
-      READYDRIVE_LBA_RANGE allLBA;
-      READYDRIVE_LBA_RANGE profileLBA;
-
       // A match needs equal Count, LowerLBA and UpperLBA. Each drive range is matched at most
       // once, because the inner loop breaks on the first hit.
-      foreach (READYDRIVE_LBA_RANGE temp1 in allPinnedLBAs)
+      foreach (READYDRIVE_LBA_RANGE allLBA in allPinnedLBAs)
       {
-        allLBA = temp1;
-
-        foreach (READYDRIVE_LBA_RANGE temp in profilePinnedLBAs)
+        foreach (READYDRIVE_LBA_RANGE profileLBA in profilePinnedLBAs)
         {
-          profileLBA = temp;
-
           // Check the exit event
           if (_exitThreadEvent.WaitOne(0, false))
           {
@@ -2251,12 +2216,8 @@ namespace Intel.SmartPinLib.ProfileManager
         }
       }
 
-      READYDRIVE_LBA_RANGE tempLBA;
-
-      foreach (READYDRIVE_LBA_RANGE temp in matchedLBAs)
+      foreach (READYDRIVE_LBA_RANGE matchedLBA in matchedLBAs)
       {
-        tempLBA = temp;
-
         // Check the exit event
         if (_exitThreadEvent.WaitOne(0, false))
         {
@@ -2265,8 +2226,8 @@ namespace Intel.SmartPinLib.ProfileManager
 
         // Removing each match from both lists keeps the two passes below away from ranges that are
         // already pinned as wanted.
-        allPinnedLBAs.Remove(tempLBA);
-        profilePinnedLBAs.Remove(tempLBA);
+        allPinnedLBAs.Remove(matchedLBA);
+        profilePinnedLBAs.Remove(matchedLBA);
       }
 
       // Check the exit event
@@ -2301,7 +2262,7 @@ namespace Intel.SmartPinLib.ProfileManager
 
           // Ranges are sent in batches of at most 256. Example: 600 ranges go as batches of 256,
           // 256 and 88.
-          int lbaRangeCount = (int)Math.Min(256, (count - ndx));
+          int lbaRangeCount = Math.Min(256, count - ndx);
 
           // Per MSDN this should ALWAYS be 256.
           READYDRIVE_LBA_RANGE[] subList = new READYDRIVE_LBA_RANGE[256];
@@ -2342,7 +2303,7 @@ namespace Intel.SmartPinLib.ProfileManager
             return;
           }
 
-          int lbaRangeCount = (int)Math.Min(256, (count - ndx));
+          int lbaRangeCount = Math.Min(256, count - ndx);
 
           // Per MSDN this should ALWAYS be 256.
           READYDRIVE_LBA_RANGE[] subList = new READYDRIVE_LBA_RANGE[256];
@@ -2528,7 +2489,7 @@ namespace Intel.SmartPinLib.ProfileManager
 
       // Compare the class members
       return (_profileInfo == item._profileInfo) &&
-        ((Object)_appList == (Object)item._appList);
+        (_appList == item._appList);
     }
 
     public override int GetHashCode()
@@ -2551,7 +2512,7 @@ namespace Intel.SmartPinLib.ProfileManager
 
       // Compare the class members
       return (item1._profileInfo == item2._profileInfo) &&
-        ((Object)item1._appList == (Object)item2._appList);
+        (item1._appList == item2._appList);
     }
 
     public static bool operator !=(ProfileItem item1, ProfileItem item2)
