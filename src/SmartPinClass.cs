@@ -37,14 +37,13 @@ namespace Intel.SmartPinLib {
             ulong ulCacheSize = 0;
             // A zero result causes the value to be scaled from megabytes to bytes; any other
             // result is returned without scaling.
-            int result = Intel.SmartPin.HWInterface.GetCPMCacheSize(ref ulCacheSize);
+            int result = HWInterface.GetCPMCacheSize(ref ulCacheSize);
             if (result == 0) {
-                Microsoft.Win32.RegistryKey rk = null;
-                rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SmartPinRegistry.BCPARAMS_KEY);
-                int CacheSize = 0;
-                // The registry value is read only to log a failure; CacheSize is never used and
+                Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SmartPinRegistry.BCPARAMS_KEY);
+                int cacheSize = 0;
+                // The registry value is read only to log a failure; cacheSize is never used and
                 // does not affect the result.
-                bool succeeded = SmartPinRegistry.GetIntValue(rk, SmartPinRegistry.BCCACHESIZE_REGKEY, ref CacheSize);
+                bool succeeded = SmartPinRegistry.GetIntValue(rk, SmartPinRegistry.BCCACHESIZE_REGKEY, ref cacheSize);
                 if (!succeeded) {
                     Trace.WriteLine("Failed to retrieve value from registry");
                 }
@@ -66,7 +65,7 @@ namespace Intel.SmartPinLib {
         /// <returns></returns>
         public static int PinFileToCache(string Filename, ref byte[] lbadata, ref uint uiUnpinned, bool bPinToCache) {
 
-            ProcessFileOp processFileOp = new Intel.SmartPinLib.ProcessFileOp(Intel.SmartPinLib.DefragUtils.PinFiles);
+            ProcessFileOp processFileOp = new ProcessFileOp(DefragUtils.PinFiles);
             return DoFileCacheOperation(processFileOp, Filename, ref lbadata, ref uiUnpinned, bPinToCache);
         }
 
@@ -80,7 +79,7 @@ namespace Intel.SmartPinLib {
         /// <returns></returns>
         public static int RemoveFileFromCache(string Filename, ref byte[] lbadata, ref uint uiUnpinned, bool bUnpin) {
 
-            ProcessFileOp processFileOp = new Intel.SmartPinLib.ProcessFileOp(Intel.SmartPinLib.DefragUtils.UnPinFiles);
+            ProcessFileOp processFileOp = new ProcessFileOp(DefragUtils.UnPinFiles);
             return DoFileCacheOperation(processFileOp, Filename, ref lbadata, ref uiUnpinned, bUnpin);
         }
 
@@ -109,7 +108,7 @@ namespace Intel.SmartPinLib {
 
                 // Cluster size must be filled in before the volume is opened, because the file
                 // operation relies on the geometry in currFile.
-                if (!Intel.SmartPinLib.DefragUtils.GetClusterSize(strVolRoot, ref currFile)) {
+                if (!DefragUtils.GetClusterSize(strVolRoot, ref currFile)) {
                     Trace.WriteLine("DoFileCacheOperation: GetClusterSize failed.");
                     throw new Exception();
                 }
@@ -119,7 +118,7 @@ namespace Intel.SmartPinLib {
                 strVolRoot = strVolRoot.TrimEnd(new char[] { '\\' });
                 String strVolVol = "\\\\.\\" + strVolRoot;
 
-                if (!Intel.SmartPinLib.DefragUtils.OpenVolume(strVolVol, out hVolume)) {
+                if (!DefragUtils.OpenVolume(strVolVol, out hVolume)) {
                     Trace.WriteLine("DoFileCacheOperation: OpenVolume " + strVolVol + " failed");
                     throw new Exception();
                 }
@@ -137,7 +136,7 @@ namespace Intel.SmartPinLib {
             }
             finally {
                 // Runs on every path, including when OpenVolume failed and hVolume is still zero.
-                Intel.SmartPinLib.DefragUtils.SafeCloseHandle(ref hVolume);
+                DefragUtils.SafeCloseHandle(ref hVolume);
             }
             return error;
         }
@@ -160,7 +159,7 @@ namespace Intel.SmartPinLib {
             }
             try {
                 String strVolRoot = System.IO.Path.GetPathRoot(strFilename);
-                if (!Intel.SmartPinLib.DefragUtils.GetClusterSize(strVolRoot, ref currFile)) {
+                if (!DefragUtils.GetClusterSize(strVolRoot, ref currFile)) {
                     Trace.WriteLine("ProcessFolder: GetClusterSize failed.");
                     throw new Exception();
                 }
@@ -168,7 +167,7 @@ namespace Intel.SmartPinLib {
                 strVolRoot = strVolRoot.TrimEnd(new char[] { '\\' });
                 String strVolVol = "\\\\.\\" + strVolRoot;
 
-                if (!Intel.SmartPinLib.DefragUtils.OpenVolume(strVolVol, out hVolume)) {
+                if (!DefragUtils.OpenVolume(strVolVol, out hVolume)) {
                     Trace.WriteLine("GetFileData: OpenVolume " + strVolVol + " failed");
                     throw new Exception();
                 }
@@ -238,7 +237,7 @@ namespace Intel.SmartPinLib {
             uint uiTotalCached = 0;
             uint uiEvictionsStopped = 0;
             uint uiOsPinned = 0;
-            bool bTotalLBA = false;
+            bool bPinned = false;
             // Only files on the boot drive are checked; any other drive reports not pinned. The
             // comparison is lower-case on both sides.
             if (Filename.ToLower().StartsWith(GetBootDrive())) {
@@ -249,13 +248,13 @@ namespace Intel.SmartPinLib {
                 // Counts as pinned only when every LBA is pinned; a partly pinned file returns
                 // false.
                 if (currFile.nTotalLBA == uiTotalPinned) {
-                    bTotalLBA = true;
+                    bPinned = true;
                 }
             }
             else {
-                bTotalLBA = false;
+                bPinned = false;
             }
-            return bTotalLBA;
+            return bPinned;
         }
 
         /// <summary>
@@ -308,8 +307,7 @@ namespace Intel.SmartPinLib {
         public static string GetBootDrive() {
             // Throws if SystemDrive is unset. Returns a value such as "c:" with no trailing
             // backslash.
-            string strSystemDrive = Environment.GetEnvironmentVariable("SystemDrive").ToLower();
-            return strSystemDrive;
+            return Environment.GetEnvironmentVariable("SystemDrive").ToLower();
         }
         /// <summary>
         /// Sends an IOCTL to the bcdriver to unpin all files and files that are in the cache
@@ -318,7 +316,7 @@ namespace Intel.SmartPinLib {
         public static int UnPinAll() {
 
             // Only the flags and a single element are sent; the 64-slot array is passed empty.
-            Intel.SmartPin.READYDRIVE_LBA_RANGE[] unPinRanges = new Intel.SmartPin.READYDRIVE_LBA_RANGE[64];
+            READYDRIVE_LBA_RANGE[] unPinRanges = new READYDRIVE_LBA_RANGE[64];
             UInt16 nNumElements = 1;
             UInt16 nNumRanges = 0;
             uint nBytes = 0;
@@ -333,13 +331,13 @@ namespace Intel.SmartPinLib {
         /// <returns></returns>
         public static bool IsHardwareAvailableForPinning() {
 
-            Intel.SmartPin.READYDRIVE_LBA_RANGE[] noRanges = new Intel.SmartPin.READYDRIVE_LBA_RANGE[64];
+            READYDRIVE_LBA_RANGE[] noRanges = new READYDRIVE_LBA_RANGE[64];
             UInt16 nNumElements = 1;
             UInt16 nNumRanges = 0;
             uint nBytes = 0;
             UInt16 nUnProcessedRanges = 0;
             UInt16 nProcessedRanges = 0;
-            int result = Intel.SmartPin.HWInterface.PinLBAs(true, true, nNumElements, noRanges, ref nBytes, ref nNumRanges, ref nUnProcessedRanges, ref nProcessedRanges);
+            int result = HWInterface.PinLBAs(true, true, nNumElements, noRanges, ref nBytes, ref nNumRanges, ref nUnProcessedRanges, ref nProcessedRanges);
 
             // Hardware counts as available only when the call returns nonzero with no ranges
             // processed or left over, since no ranges were sent.
