@@ -226,7 +226,7 @@ namespace Intel.SmartPinLib.ProfileManager
                 }
                 else
                 {
-                    VisualizerPercentFull = (UInt32)((float)_pinnedSize / (float)_cacheSize * 100);
+                    VisualizerPercentFull = (UInt32)((float)_pinnedSize / _cacheSize * 100);
                 }
                 if (_cacheSize == 0)
                 {
@@ -234,7 +234,7 @@ namespace Intel.SmartPinLib.ProfileManager
                 }
                 else
                 {
-                    PercentFull = (UInt32)((float)_pinnedSize / (float)_cacheSize * 100);
+                    PercentFull = (UInt32)((float)_pinnedSize / _cacheSize * 100);
                 }
             }
         }

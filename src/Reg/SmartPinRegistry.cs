@@ -234,17 +234,15 @@ namespace Intel.SmartPinLib.Reg {
             string used_units = null;
             // The percentages are truncated, not rounded, so 33.7 gives full "33" and free "66",
             // which sum to 99.
-            int nPercentFull = (int)PercentFull;
-            string iPercentFull = nPercentFull.ToString();
-            string iPercentFree = ((int)(100.0 - PercentFull)).ToString();
+            string strPercentFull = ((int)PercentFull).ToString();
+            string strPercentFree = ((int)(100.0 - PercentFull)).ToString();
             // Clamped at zero so an overfull cache does not wrap the unsigned subtraction.
             ulong freespace = (CacheSize >= ActualSize ? CacheSize - ActualSize : 0);
-            ulong usedspace = ActualSize;
-            string spaceUsed = ConvertProfileSizeToStr(usedspace, out used_units);
+            string spaceUsed = ConvertProfileSizeToStr(ActualSize, out used_units);
             string spaceFree = ConvertProfileSizeToStr(freespace, out free_units);
-            Microsoft.Win32.RegistryKey rk = SmartPinRegistry.GetSmartPinKey();
-            SetStringValue(ref rk, SMARTPIN_PERCENTFULL_KEY, iPercentFull);
-            SetStringValue(ref rk, SMARTPIN_PERCENTFREE_KEY, iPercentFree);
+            RegistryKey rk = SmartPinRegistry.GetSmartPinKey();
+            SetStringValue(ref rk, SMARTPIN_PERCENTFULL_KEY, strPercentFull);
+            SetStringValue(ref rk, SMARTPIN_PERCENTFREE_KEY, strPercentFree);
             SetStringValue(ref rk, SMARTPIN_SPACEUSED_KEY, spaceUsed);
             SetStringValue(ref rk, SMARTPIN_SPACEFREE_KEY, spaceFree);
             SetStringValue(ref rk, SMARTPIN_SPACEFREEUNITS_KEY, free_units);
@@ -273,7 +271,6 @@ namespace Intel.SmartPinLib.Reg {
         /// <param name="units"></param>
         /// <returns></returns>
         static public string ConvertProfileSizeToStr(ulong profileSize, out string units) {
-            string result;
             double size;
             // Below 100 bytes the raw byte count is shown.
             if (profileSize < 100) {
@@ -308,8 +305,7 @@ namespace Intel.SmartPinLib.Reg {
                 units = "GB";
             }
 
-            result = size.ToString();
-            return result;
+            return size.ToString();
         }
     }
 }
